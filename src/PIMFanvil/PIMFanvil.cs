@@ -31,7 +31,7 @@ namespace PIMFanvil
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;         // отступы в xml документе
                 settings.NewLineOnAttributes = true;    //каждый атрибут с новой строки
-                XmlWriter writer = XmlWriter.Create(AppDomain.CurrentDomain.BaseDirectory + "\\Settings\\Configuration.xml", settings);
+                XmlWriter writer = XmlWriter.Create(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Configuration.xml"), settings);
                 ser.Serialize(writer, this);
                 writer.Close();
             }
@@ -46,7 +46,7 @@ namespace PIMFanvil
             try
             {
                 if (string.IsNullOrEmpty(filename))
-                    filename = AppDomain.CurrentDomain.BaseDirectory + "\\Settings\\Configuration.xml";
+                    filename = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Configuration.xml");
 
                 XmlSerializer ser = new XmlSerializer(typeof(Configuration));
                 XmlReader reader = XmlReader.Create(filename);
@@ -88,7 +88,7 @@ namespace PIMFanvil
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;         // отступы в xml документе
                 settings.NewLineOnAttributes = true;    //каждый атрибут с новой строки
-                XmlWriter writer = XmlWriter.Create(AppDomain.CurrentDomain.BaseDirectory + "\\Settings\\Phonebook.xml", settings);
+                XmlWriter writer = XmlWriter.Create(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Phonebook.xml"), settings);
                 ser.Serialize(writer, this);
                 writer.Close();
             }
@@ -103,7 +103,7 @@ namespace PIMFanvil
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(Phonebook));
-                XmlReader reader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + "\\Settings\\Phonebook.xml");
+                XmlReader reader = XmlReader.Create(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Phonebook.xml"));
                 mi = ser.Deserialize(reader) as Phonebook;
                 reader.Close();
             }
