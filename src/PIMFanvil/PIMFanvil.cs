@@ -49,7 +49,7 @@ namespace PIMFanvil
                     filename = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Configuration.xml");
 
                 XmlSerializer ser = new XmlSerializer(typeof(Configuration));
-                XmlReader reader = XmlReader.Create(filename);
+                using XmlReader reader = XmlReader.Create(filename);
                 mi = ser.Deserialize(reader) as Configuration;
                 reader.Close();
             }
@@ -103,7 +103,7 @@ namespace PIMFanvil
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(Phonebook));
-                XmlReader reader = XmlReader.Create(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Phonebook.xml"));
+                using XmlReader reader = XmlReader.Create(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Phonebook.xml"));
                 mi = ser.Deserialize(reader) as Phonebook;
                 reader.Close();
             }
@@ -166,13 +166,13 @@ namespace PIMFanvil
             PB = new Phonebook();
             config = new Configuration();
             config = config.Deserialize();
-            PB = PB.Deserialize();
+            PB = PB.Deserialize() ?? new Phonebook() { PhonebookItems = new PhonebookItem[0] };
 
             HttpServer HttpSrv = new HttpServer();
             HttpSrv.ServerEvent += new HttpServer.ServerEventHandler(HttpSrv_ServerEvent);
-            HttpSrv.StartListen();
             CurrentCall = new CURRENTCALL();
             locker = new Object();
+            HttpSrv.StartListen();
             ServicePointManager.DefaultConnectionLimit = 1;
             ServicePointManager.MaxServicePointIdleTime = 10;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -254,6 +254,8 @@ namespace PIMFanvil
             string number;
             lock (locker)
             {
+                if (CurrentCall.id == -1)
+                    return;
                 CurrentCall.id = -1;
                 number = CurrentCall.Number;
                 CurrentCall.Number = "";
@@ -281,6 +283,7 @@ namespace PIMFanvil
 
         private async void CallEst(int id)
         {
+            string number;
             lock (locker)
             {
                 if (CurrentCall.id == -1 || CurrentCall.id != id)
@@ -288,11 +291,12 @@ namespace PIMFanvil
                 CurrentCall.id = id;
                 CurrentCall.Established = true;
                 CurrentCall.Calling = false;
+                number = CurrentCall.Number;
             }
 
             await Task.Factory.StartNew(() =>
             {
-                CallEstablished?.Invoke(this, CurrentCall.Number);
+                CallEstablished?.Invoke(this, number);
                 return 0;
             });
         }
@@ -407,24 +411,24 @@ namespace PIMFanvil
                 CallError?.Invoke(this, "Waiting for the completion of the previous command.");
                 return;
             }
+            busy = true;
 
             try
             {
                 UriBuilder uri = new UriBuilder(config.Scheme, config.Host, config.Port, "");
                 string result = await Task.Factory.StartNew(() =>
                 {
-                    busy = true;
                     DateTime current = DateTime.Now;
                     double milliseconds = (current - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
                     String millisecondsString = String.Format("{0:0}", milliseconds);
 
                     using (WebClient webClient = new WebClient())
                     {
-                        CallError?.Invoke(this, "Step1");
+                        Trace.WriteLine("Step1");
                         string auth_url = String.Format("http://{0}/key==nonce?now=", config.Host) + millisecondsString;
                         string auth = webClient.DownloadString(auth_url).TrimEnd('\r', '\n');
                         Thread.Sleep(500);
-                        CallError?.Invoke(this, "Step2");
+                        Trace.WriteLine("Step2");
 
                         NameValueCollection values = new NameValueCollection();
                         string encodedPassword = GetHash(String.Format("{0}:{1}:{2}", user, password, auth));
@@ -437,19 +441,19 @@ namespace PIMFanvil
 
 
                         byte[] response = webClient.UploadValues(uri.Uri, "POST", values);
-                        CallError?.Invoke(this, "Step3");
+                        Trace.WriteLine("Step3");
                         String str_response = Encoding.UTF8.GetString(response);
                         Thread.Sleep(500);
-                        CallError?.Invoke(this, "Step4");
+                        Trace.WriteLine("Step4");
                         string mynumber = string.Empty;
                         int pos = str_response.IndexOf("SIP_PhoneNum_R");
-                        CallError?.Invoke(this, "Step5");
+                        Trace.WriteLine("Step5");
                         if (pos > 0)
                         {
                             pos = str_response.LastIndexOf("value", pos);
-                            CallError?.Invoke(this, "Step6 ");
+                            Trace.WriteLine("Step6 ");
                             mynumber = str_response.Substring(pos + 7, str_response.IndexOf("\"", pos + 8) - (pos+7));
-                            CallError?.Invoke(this, "Step7 ");
+                            Trace.WriteLine("Step7 ");
                         }
                         SelfNumber?.Invoke(this, mynumber);
                         busy = false;
@@ -477,13 +481,13 @@ namespace PIMFanvil
                 CallError?.Invoke(this, "Waiting for the completion of the previous command.");
                 return;
             }
+            busy = true;
 
             try
             {
                 UriBuilder uri = new UriBuilder(config.Scheme, config.Host, config.Port, "");
                 string result = await Task.Factory.StartNew(() =>
                 {
-                    busy = true;
                     DateTime current = DateTime.Now;
                     double milliseconds = (current - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
                     String millisecondsString = String.Format("{0:0}", milliseconds);
@@ -537,6 +541,7 @@ namespace PIMFanvil
                 CallError?.Invoke(this, "Waiting for the completion of the previous command.");
                 return;
             }
+            busy = true;
 
             try
             {
@@ -550,7 +555,6 @@ namespace PIMFanvil
                 webClient.Credentials = new NetworkCredential(config.User, config.Password);
                 string result = await Task.Factory.StartNew(() =>
                 {
-                    busy = true;
                     string str = webClient.DownloadString(uri.Uri);
                     Thread.Sleep(100);
                     busy = false;

@@ -101,6 +101,8 @@ namespace Turnpike2
                     {
                         if (ipAddr != EndPoint)
                         {
+                            Context.Response.StatusCode = 403;
+                            Context.Response.Close();
                             continue;
                         }
                     }
@@ -112,6 +114,8 @@ namespace Turnpike2
                         || Identity.Name != Login || Identity.Password != Password)
                     {
                         Trace.WriteLine("Аутентификация не пройдена");
+                        Context.Response.StatusCode = 401;
+                        Context.Response.Close();
                         continue;
                     }
 
@@ -142,7 +146,8 @@ namespace Turnpike2
                     args.Error = err.Message.ToString();
                     if (ServerErrorEvent != null)
                         ServerErrorEvent(this, args);
-                    return;
+                    if (!Listener.IsListening)
+                        break;
                 }
 
 

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -71,10 +73,12 @@ namespace PIMFanvil.Tests
             bool raised = false;
             fanvil.IncomingCall += (s, n) => raised = true;
 
+            await Assert.ThrowsAnyAsync<Exception>(() => PhoneFixture.ActionUrl("OP=OUT_CALL&id=4"));
             string answer = await PhoneFixture.ActionUrl("id=1");
             Assert.Contains("<ServiceExceptionReport", answer);
             Assert.Contains("<ServiceException code=\"400\"", answer);
-            await Assert.ThrowsAnyAsync<Exception>(() => PhoneFixture.ActionUrl("OP=IN_CALL&id=4&user=sip:1006@h", "31:38"));
+            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => PhoneFixture.ActionUrl("OP=IN_CALL&id=4&user=sip:1006@h", "31:38"));
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
             Assert.False(raised);
             Assert.False(fanvil.IsCalling());

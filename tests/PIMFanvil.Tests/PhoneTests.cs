@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
@@ -35,10 +36,13 @@ namespace PIMFanvil.Tests
         {
             var number = new TaskCompletionSource<string>();
             fanvil.SelfNumber += (s, n) => number.TrySetResult(n);
+            var errors = new List<string>();
+            fanvil.CallError += (s, e) => errors.Add(e);
 
             Assert.True(fanvil.GetPhoneNumber());
 
             Assert.Equal("1001", await number.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Empty(errors);
             phone.PhoneSays("POST /", CommandDone);
         }
 

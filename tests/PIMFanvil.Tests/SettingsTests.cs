@@ -21,6 +21,17 @@ namespace PIMFanvil.Tests
             Assert.Equal(3, items.Length);
             Assert.Equal("Reception", items[0].Recipient);
             Assert.Equal("+74951234567", items[0].Number);
+
+            string phonebookFile = Path.Combine(Path.GetDirectoryName(PhoneFixture.ConfigFile), "Phonebook.xml");
+            File.Move(phonebookFile, phonebookFile + ".away");
+            try
+            {
+                Assert.Empty(new PIMFanvil().GetPhonebook());
+            }
+            finally
+            {
+                File.Move(phonebookFile + ".away", phonebookFile);
+            }
         }
 
         [Fact]
