@@ -18,6 +18,7 @@ namespace PIMFanvil.Tests
     {
         public readonly PIMFanvil Fanvil = new PIMFanvil();
         public static readonly string ConfigFile = Path.Combine(AppContext.BaseDirectory, "Settings", "Configuration.xml");
+        public static readonly string PhonebookFile = Path.Combine(AppContext.BaseDirectory, "Settings", "Phonebook.xml");
         readonly Process phone;
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 

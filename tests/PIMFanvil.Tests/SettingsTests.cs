@@ -22,15 +22,14 @@ namespace PIMFanvil.Tests
             Assert.Equal("Reception", items[0].Recipient);
             Assert.Equal("+74951234567", items[0].Number);
 
-            string phonebookFile = Path.Combine(Path.GetDirectoryName(PhoneFixture.ConfigFile), "Phonebook.xml");
-            File.Move(phonebookFile, phonebookFile + ".away");
+            File.Move(PhoneFixture.PhonebookFile, PhoneFixture.PhonebookFile + ".away");
             try
             {
                 Assert.Empty(new PIMFanvil().GetPhonebook());
             }
             finally
             {
-                File.Move(phonebookFile + ".away", phonebookFile);
+                File.Move(PhoneFixture.PhonebookFile + ".away", PhoneFixture.PhonebookFile);
             }
         }
 
@@ -55,9 +54,8 @@ namespace PIMFanvil.Tests
         [Fact]
         public void SerializedSettingsAreReadBack()
         {
-            string phonebookFile = Path.Combine(Path.GetDirectoryName(PhoneFixture.ConfigFile), "Phonebook.xml");
             byte[] shippedConfig = File.ReadAllBytes(PhoneFixture.ConfigFile);
-            byte[] shippedPhonebook = File.ReadAllBytes(phonebookFile);
+            byte[] shippedPhonebook = File.ReadAllBytes(PhoneFixture.PhonebookFile);
             try
             {
                 Configuration config = new Configuration().Deserialize();
@@ -74,7 +72,7 @@ namespace PIMFanvil.Tests
             finally
             {
                 File.WriteAllBytes(PhoneFixture.ConfigFile, shippedConfig);
-                File.WriteAllBytes(phonebookFile, shippedPhonebook);
+                File.WriteAllBytes(PhoneFixture.PhonebookFile, shippedPhonebook);
             }
         }
     }
