@@ -379,6 +379,7 @@ namespace PIMFanvil
                 HttpServer.SendOkAnswer(e.context, op, "OK");
                 break;
             default:
+                HttpServer.SendErrorAnswer(e.context, op, "Неверный запрос", 400);
                 break;
             }
         }

@@ -77,6 +77,7 @@ namespace PIMFanvil.Tests
             string answer = await PhoneFixture.ActionUrl("id=1");
             Assert.Contains("<ServiceExceptionReport", answer);
             Assert.Contains("<ServiceException code=\"400\"", answer);
+            Assert.Contains("<ServiceException code=\"400\"", await PhoneFixture.ActionUrl("OP=HOLD&id=1"));
             var refused = await Assert.ThrowsAsync<HttpRequestException>(() => PhoneFixture.ActionUrl("OP=IN_CALL&id=4&user=sip:1006@h", "31:38"));
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
