@@ -81,11 +81,11 @@ namespace Turnpike2
             }
             catch (HttpListenerException ex)
             {
-                Trace.WriteLine(ex.Message.ToString());
+                Trace.WriteLine(ex.Message);
             }
             catch (ArgumentException ex)
             {
-                Trace.WriteLine(ex.Message.ToString());
+                Trace.WriteLine(ex.Message);
             }
 
             while (!exitContext)
@@ -128,22 +128,22 @@ namespace Turnpike2
                 }
                 catch (HttpListenerException ex)
                 {
-                    Trace.WriteLine(ex.Message.ToString());
+                    Trace.WriteLine(ex.Message);
                 }
                 catch (WebException err)
                 {
-                    Trace.WriteLine(err.Message.ToString());
+                    Trace.WriteLine(err.Message);
                     HttpServerErrorEventArgs args = new HttpServerErrorEventArgs();
-                    args.Error = err.Message.ToString();
+                    args.Error = err.Message;
                     if (ServerErrorEvent != null)
                         ServerErrorEvent(this, args);
                     return;
                 }
                 catch (Exception err)
                 {
-                    Trace.WriteLine(err.Message.ToString());
+                    Trace.WriteLine(err.Message);
                     HttpServerErrorEventArgs args = new HttpServerErrorEventArgs();
-                    args.Error = err.Message.ToString();
+                    args.Error = err.Message;
                     if (ServerErrorEvent != null)
                         ServerErrorEvent(this, args);
                     if (!Listener.IsListening)
@@ -163,7 +163,7 @@ namespace Turnpike2
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
             settings.NewLineOnAttributes = false;
-            settings.Encoding = System.Text.Encoding.UTF8; ;
+            settings.Encoding = System.Text.Encoding.UTF8;
             XmlWriter writer = XmlWriter.Create(OutputStream, settings);
 
             writer.WriteStartDocument();
@@ -191,7 +191,7 @@ namespace Turnpike2
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
             settings.NewLineOnAttributes = false;
-            settings.Encoding = System.Text.Encoding.UTF8; ;
+            settings.Encoding = System.Text.Encoding.UTF8;
             XmlWriter writer = XmlWriter.Create(OutputStream, settings);
             try
             {
