@@ -155,7 +155,6 @@ namespace PIMFanvil
 
         private CURRENTCALL CurrentCall;
         Object locker;
-        Object locker2;
 
         private bool _busy = false;
         private bool busy { get { Trace.WriteLine("GET ->" + _busy.ToString()); return _busy; }
@@ -417,7 +416,7 @@ namespace PIMFanvil
             try
             {
                 UriBuilder uri = new UriBuilder(config.Scheme, config.Host, config.Port, "");
-                string result = await Task.Factory.StartNew(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     DateTime current = DateTime.Now;
                     double milliseconds = (current - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
@@ -487,7 +486,7 @@ namespace PIMFanvil
             try
             {
                 UriBuilder uri = new UriBuilder(config.Scheme, config.Host, config.Port, "");
-                string result = await Task.Factory.StartNew(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     DateTime current = DateTime.Now;
                     double milliseconds = (current - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
@@ -507,13 +506,11 @@ namespace PIMFanvil
                         webClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                         webClient.Headers.Add("Cookie", "CUR_LANG=en; keepOnLine=true; auth="+auth);
 
-                        byte[] response = webClient.UploadValues(uri.Uri, "POST", values);
-                        String str_response = Encoding.UTF8.GetString(response);
+                        webClient.UploadValues(uri.Uri, "POST", values);
                         Thread.Sleep(500);
 
                         uri = new UriBuilder(config.Scheme, config.Host, config.Port, "actionURL.htm");
-                        response = webClient.UploadValues(uri.Uri, "POST", this.values);
-                        str_response = Encoding.UTF8.GetString(response);
+                        webClient.UploadValues(uri.Uri, "POST", this.values);
                         Thread.Sleep(500);
 
                         busy = false;
@@ -554,7 +551,7 @@ namespace PIMFanvil
 
                 WebClient webClient = new WebClient();
                 webClient.Credentials = new NetworkCredential(config.User, config.Password);
-                string result = await Task.Factory.StartNew(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     string str = webClient.DownloadString(uri.Uri);
                     Thread.Sleep(100);
