@@ -95,7 +95,6 @@ namespace Turnpike2
                     Trace.WriteLine("Слушаем..");
                     HttpListenerContext Context = Listener.GetContext();
                     string ipAddr = Context.Request.RemoteEndPoint.Address.ToString();
-                    string httpMethod = Context.Request.HttpMethod;
 
                     if (!String.IsNullOrEmpty(EndPoint))
                     {
